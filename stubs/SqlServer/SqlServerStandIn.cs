@@ -41,8 +41,8 @@ namespace LeaveMessageMVC.Stubs.SqlServer
                 using (SqliteConnection Db = new SqliteConnection("Data Source=" + dbFile))
                 {
                     Db.Open();
-                    foreach (string Stmt in File.ReadAllText(schemaFile).Split(';').Where(x => x.Trim() != ""))
-                        new SqliteCommand(Translate(Stmt.Trim()), Db).ExecuteNonQuery();
+                    foreach (string Stmt in Statements(File.ReadAllText(schemaFile)))
+                        new SqliteCommand(Stmt, Db).ExecuteNonQuery();
                 }
             }
             TcpListener Listener = new TcpListener(IPAddress.Loopback, port);
@@ -201,6 +201,12 @@ namespace LeaveMessageMVC.Stubs.SqlServer
             return Data == null ? null : Encoding.Unicode.GetString(Data);
         }
 
+        //按分号拆成语句，并翻译每一条
+        private static string[] Statements(string sql)
+        {
+            return sql.Split(';').Select(x => x.Trim()).Where(x => x != "").Select(Translate).ToArray();
+        }
+
         //SQLite没有的：top n、#临时表、nvarchar(max)
         private static string Translate(string sql)
         {
@@ -215,13 +221,13 @@ namespace LeaveMessageMVC.Stubs.SqlServer
         /// </summary>
         private static void Run(SqliteConnection db, BinaryWriter w, string sql, Dictionary<string, string> paras, bool rpc)
         {
-            string[] Stmts = sql.Split(';').Select(x => x.Trim()).Where(x => x != "").ToArray();
+            string[] Stmts = Statements(sql);
             int Token = rpc ? 0xFF : 0xFD;
             int Status = 0;
             for (int i = 0; i < Stmts.Length; i++)
             {
                 int More = rpc || i < Stmts.Length - 1 ? 1 : 0;
-                string Stmt = Translate(Stmts[i]);
+                string Stmt = Stmts[i];
                 Console.WriteLine(Stmt);
                 SqliteCommand Cmd = new SqliteCommand(Stmt, db);
                 foreach (KeyValuePair<string, string> Para in paras)
@@ -239,7 +245,10 @@ namespace LeaveMessageMVC.Stubs.SqlServer
                         if (Verb == "insert")
                             ToDateTime(db, Stmt, Cmd);
                         int N = Cmd.ExecuteNonQuery();
-                        Done(w, Token, Kind < 0 ? More : 0x10 | More, Kind < 0 ? 0 : 0xC3 + Kind, Kind < 0 ? 0 : N);
+                        if (Kind < 0)
+                            Done(w, Token, More, 0, 0);
+                        else
+                            Done(w, Token, 0x10 | More, 0xC3 + Kind, N);
                     }
                 }
                 catch (Exception e)
@@ -289,7 +298,8 @@ namespace LeaveMessageMVC.Stubs.SqlServer
         {
             using (SqliteDataReader R = cmd.ExecuteReader())
             {
-                Type[] Types = Enumerable.Range(0, R.FieldCount).Select(R.GetFieldType).ToArray();
+                //整数一律按int写出
+                Type[] Types = Enumerable.Range(0, R.FieldCount).Select(R.GetFieldType).Select(x => x == typeof(int) ? typeof(long) : x).ToArray();
                 w.Write((byte)0x81);
                 w.Write((short)R.FieldCount);
                 for (int i = 0; i < R.FieldCount; i++)
@@ -298,7 +308,7 @@ namespace LeaveMessageMVC.Stubs.SqlServer
                     w.Write((short)1);
                     if (Types[i] == typeof(DateTime))
                         w.Write(new byte[] { 0x6F, 8 });
-                    else if (Types[i] == typeof(long) || Types[i] == typeof(int))
+                    else if (Types[i] == typeof(long))
                         w.Write(new byte[] { 0x26, 4 });
                     else
                         w.Write(new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 });
@@ -320,7 +330,7 @@ namespace LeaveMessageMVC.Stubs.SqlServer
                             w.Write((D.Date - new DateTime(1900, 1, 1)).Days);
                             w.Write((int)Math.Round(D.TimeOfDay.TotalMilliseconds * 0.3));
                         }
-                        else if (Types[i] == typeof(long) || Types[i] == typeof(int))
+                        else if (Types[i] == typeof(long))
                         {
                             w.Write((byte)(V is DBNull ? 0 : 4));
                             if (!(V is DBNull))
