@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using LeaveMessageMVC.MVC.BusinessLogicLayer;
 using LeaveMessageMVC.MVC.BusinessLogicLayer.ParameterInformation;
 using LeaveMessageMVC.MVC.BusinessLogicLayer.SomeFunctions;
@@ -10,7 +11,7 @@ using LeaveMessageMVC.MVC.DataBaseControlLayer;
 using LeaveMessageMVC.Stubs.SqlServer;
 using Xunit;
 
-//DBControl共用一个静态连接，所以测试不并行
+//测试共用表LM01，所以测试不并行
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LeaveMessageMVC.Tests
@@ -88,6 +89,14 @@ namespace LeaveMessageMVC.Tests
             Post("mid", new DateTime(2026, 6, 15));
             Assert.Equal(new[] { "new", "mid" }, Rows(LMManage.GetLeaveMessage(2)).Select(x => x[0]));
             Assert.Equal(new[] { "new", "mid", "old" }, Rows(LMManage.GetLeaveMessage(0)).Select(x => x[0]));
+            //一个请求的读取对象未关闭时，另一个请求（线程）照样能列出留言
+            SqlDataReader First = LMManage.GetLeaveMessage(0);
+            SqlDataReader Other = null;
+            Thread Request = new Thread(() => Other = LMManage.GetLeaveMessage(0));
+            Request.Start();
+            Request.Join();
+            Assert.Equal(3, Rows(Other).Count);
+            Assert.Equal(3, Rows(First).Count);
         }
 
         [Fact]

@@ -18,13 +18,15 @@ namespace LeaveMessageMVC.MVC.DataBaseControlLayer
         //此项目的数据库连接字符串
         private static string ConnectionString = ConfigurationManager.AppSettings["DBCONNECTIONSTRING"];
         //数据库连接对象
+        [ThreadStatic]
         private static SqlConnection LMDBConnection;
         //是否是Access数据库的连接对象
         private static bool AccessCnt = false;
         /// <summary>
-        /// Only one of the two connection fields is used, chosen by AccessCnt; both are static, so
-        /// every request shares the same connection object.
+        /// Only one of the two connection fields is used, chosen by AccessCnt; both are per thread,
+        /// so concurrent requests each use their own connection object.
         /// </summary>
+        [ThreadStatic]
         private static OleDbConnection DBConnection;
         //数据库异常
         private static Exception SomeExceptions = new Exception();
@@ -135,7 +137,7 @@ namespace LeaveMessageMVC.MVC.DataBaseControlLayer
             {
                 DBOpen();
                 SqlCommand Cmd = new SqlCommand(ReadCode, LMDBConnection);
-                // CloseConnection ties the shared connection's lifetime to the reader, so the
+                // CloseConnection ties this thread's connection's lifetime to the reader, so the
                 // caller must close the reader to release it; the open reader also blocks other
                 // commands on the same connection until then.
                 Selectedthing = Cmd.ExecuteReader(CommandBehavior.CloseConnection);
