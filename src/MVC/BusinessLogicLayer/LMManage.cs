@@ -91,9 +91,9 @@ namespace LeaveMessageMVC.MVC.BusinessLogicLayer
                 Comm = Comm + "insert into #tempTable values(@p" + i + ");   ";
             }
             Comm = Comm + "delete from " + Tables + " where [ID] in (select * from #tempTable);  drop table #tempTable;";
-            // The returned count covers the inserts too, so with a non-empty list it is positive
-            // even when no message matched.
-            if (DBControl.DBExcuteIUD(Comm, lmid) <= 0)
+            // The returned count covers one insert per ID too, so only a count above the number of
+            // IDs means a message was deleted.
+            if (DBControl.DBExcuteIUD(Comm, lmid) <= lmid.Length)
                 Result = false;
             return Result;
         }
