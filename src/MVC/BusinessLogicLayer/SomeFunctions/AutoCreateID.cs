@@ -18,9 +18,9 @@ namespace LeaveMessageMVC.MVC.BusinessLogicLayer.SomeFunctions
             // part.
             String Currtime = DateTime.Now.ToString();
             string NewStringRealy = "";
-            // A new Random per call is seeded from the clock, so calls in quick succession can
-            // repeat the suffix and give the same ID.
-            Random Rnd = new Random();
+            // A new Random per call is seeded from a new Guid rather than the clock, so calls in
+            // quick succession do not all repeat the same suffix.
+            Random Rnd = new Random(Guid.NewGuid().GetHashCode());
 
             foreach (char oldS in Currtime)
             {
