@@ -17,7 +17,7 @@ namespace LeaveMessageMVC.MVC.BusinessLogicLayer.SomeFunctions
             // a random 0 to 999 number, so its length varies with culture and with the random
             // part.
             String Currtime = DateTime.Now.ToString();
-            string NewStringRealy = "";
+            string NewIDString = "";
             // A new Random per call is seeded from a new Guid rather than the clock, so calls in
             // quick succession do not all repeat the same suffix.
             Random Rnd = new Random(Guid.NewGuid().GetHashCode());
@@ -25,11 +25,11 @@ namespace LeaveMessageMVC.MVC.BusinessLogicLayer.SomeFunctions
             foreach (char oldS in Currtime)
             {
                 if (oldS != '-' && oldS != ':' && oldS != ' ')
-                    NewStringRealy += oldS;
+                    NewIDString += oldS;
             }
-            NewStringRealy += Rnd.Next(1000);
+            NewIDString += Rnd.Next(1000);
 
-            return NewStringRealy;
+            return NewIDString;
         }
     }
 }
