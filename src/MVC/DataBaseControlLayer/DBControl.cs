@@ -57,10 +57,10 @@ namespace LeaveMessageMVC.MVC.DataBaseControlLayer
             // cause.
             bool Result = true;
 
-            string LeaveMessageMdbSimple = "Microsoft.Jet.OLEDB.4.0";
+            string AccessProvider = "Microsoft.Jet.OLEDB.4.0";
             // The provider name in the connection string is the only thing that selects Access
             // over SQL Server, and once set AccessCnt is never reset to false.
-            if (ConnectionString.Contains(LeaveMessageMdbSimple))
+            if (ConnectionString.Contains(AccessProvider))
             {
                 AccessCnt = true;
                 try
